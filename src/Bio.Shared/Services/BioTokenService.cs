@@ -1,0 +1,9 @@
+namespace Bio.Shared.Services;
+
+public enum AccessTokenEnum
+{
+    Mini,
+    Bioo,
+    XuanWu,
+    Yawlih
+}

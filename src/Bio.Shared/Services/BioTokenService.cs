@@ -3,7 +3,7 @@ namespace Bio.Shared.Services;
 public enum AccessTokenEnum
 {
     Mini,
-    Bioo,
-    XuanWu,
-    Yawlih
+    Zenberio,
+    CaldeTo,
+    Pririvel
 }

@@ -658,8 +658,6 @@ namespace Bio.Shared.Services
                 // 微信API返回的成功响应中，errcode为0或者不存在
                 if (responseContent.Contains("errcode") && !responseContent.Contains("\"errcode\":0"))
                 {
-                    if (result is not null)
-                        result.errcode = 0;
                     return result ?? new GetUnionIdResult
                     {
                         errcode = -1,

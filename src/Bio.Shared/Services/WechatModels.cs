@@ -62,10 +62,8 @@ public class GetWxAppUrlResult
 /// <summary>
 /// 获取手机号的响应
 /// </summary>
-public class GetPhoneNumResult
+public class GetPhoneNumResult : WechatBaseResult
 {
-    public int errcode { get; set; }
-    public string? errmsg { get; set; }
     public PhoneInfo? phone_info { get; set; }
 }
 
@@ -108,10 +106,8 @@ public class SendMsgResut : WechatBaseResult
 /// <summary>
 /// 获取用户信息（unionId）的响应
 /// </summary>
-public class GetUnionIdResult
+public class GetUnionIdResult : WechatBaseResult
 {
-    public int errcode { get; set; }
-    public string? errmsg { get; set; }
     public string? openid { get; set; }
     public string? unionid { get; set; }
 }
@@ -143,19 +139,14 @@ public class WeChatUrlLinkRequestParams
 /// <summary>
 /// 微信生成URL Link接口的响应
 /// </summary>
-public class WeChatUrlLinkApiResponse
+public class WeChatUrlLinkApiResponse : WechatBaseResult
 {
-    public int errcode { get; set; }
-    public string? errmsg { get; set; }
     public string? url_link { get; set; }
 }
 
 /// <summary>
 /// URL Link生成结果
 /// </summary>
-public class UrlLinkGenerationResult
+public class UrlLinkGenerationResult : WeChatUrlLinkApiResponse
 {
-    public int errcode { get; set; }
-    public string? errmsg { get; set; }
-    public string? url_link { get; set; }
 }

@@ -24,7 +24,7 @@ public class WechatServiceTests
     {
         var mini = await _wechat.GetAccessTokenAsync();
         Assert.Equal(mini, await _wechat.GetAccessTokenAsync(AccessTokenEnum.Mini, true));
-        Assert.NotEqual(mini, await _wechat.GetAccessTokenAsync(AccessTokenEnum.Zenberio));
+        Assert.NotEqual(mini, await _wechat.GetAccessTokenAsync(AccessTokenEnum.Bio));
     }
 
     [Fact]

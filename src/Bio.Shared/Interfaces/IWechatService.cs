@@ -20,7 +20,7 @@ public interface IWechatService
     /// <summary>
     /// 提交微信模板消息
     /// </summary>
-    Task<string> PostWechatTemplate(string josnData, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Zenberio);
+    Task<string> PostWechatTemplate(string jsonData, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Bio);
 
     /// <summary>
     /// 提交微信小程序订阅消息
@@ -45,7 +45,7 @@ public interface IWechatService
     /// <summary>
     /// 使用微信官方API生成二维码并返回ticket
     /// </summary>
-    Task<QrCodeResponse> CreateQrCodeAsync(string key, string id, bool isCaldeToProject);
+    Task<QrCodeResponse> CreateQrCodeAsync(string key, string id, bool isXuanWuProject);
 
     /// <summary>
     /// 获取二维码图片并保存到本地
@@ -60,12 +60,12 @@ public interface IWechatService
     /// <summary>
     /// 发送客服消息
     /// </summary>
-    Task<WechatBaseResult> SendCustomMessage(string wxopenId, string sendMsg, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Zenberio);
+    Task<WechatBaseResult> SendCustomMessage(string wxopenId, string sendMsg, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Bio);
 
     /// <summary>
     /// 根据openId获取用户unionId
     /// </summary>
-    Task<GetUnionIdResult> GetUnionIdByOpenId(string wxOpenId, AccessTokenEnum type = AccessTokenEnum.Zenberio);
+    Task<GetUnionIdResult> GetUnionIdByOpenId(string wxOpenId, AccessTokenEnum type = AccessTokenEnum.Bio);
 
     /// <summary>
     /// 生成URL Link小程序跳转链接

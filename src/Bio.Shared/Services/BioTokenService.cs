@@ -3,7 +3,7 @@ namespace Bio.Shared.Services;
 public enum AccessTokenEnum
 {
     Mini,
-    Zenberio,
-    CaldeTo,
+    Bio,
+    XuanWu,
     Pririvel
 }

@@ -101,11 +101,11 @@ namespace Bio.Shared.Services
             string hostUrl = WeChatTokenHost + "?grant_type=client_credential&appid=";
             string url = "";
 
-            if (type == AccessTokenEnum.Zenberio)
+            if (type == AccessTokenEnum.Bio)
             {
                 url = hostUrl + GetWeChatAppKeys(EnumsWeChatAppKeys.AppId) + "&secret=" + GetWeChatAppKeys(EnumsWeChatAppKeys.AppSecret);;
             }
-            else if (type == AccessTokenEnum.CaldeTo)
+            else if (type == AccessTokenEnum.XuanWu)
             {
                 url = hostUrl + GetWeChatAppKeys(EnumsWeChatAppKeys.XWAppId) + "&secret=" + GetWeChatAppKeys(EnumsWeChatAppKeys.XWAppSecret);;
             }
@@ -168,9 +168,9 @@ namespace Bio.Shared.Services
         /// <summary>
         /// 提交微信模板消息
         /// </summary>
-        /// <param name="josnData">JSON格式的微信模板消息</param>
+        /// <param name="jsonData">JSON格式的微信模板消息</param>
         /// <returns>微信API响应</returns>
-        public async Task<string> PostWechatTemplate(string josnData, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Zenberio)
+        public async Task<string> PostWechatTemplate(string jsonData, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Bio)
         {
             try
             {
@@ -179,7 +179,7 @@ namespace Bio.Shared.Services
                 
                 // 调用微信模板消息接口
                 var url = $"https://api.weixin.qq.com/cgi-bin/message/template/send?access_token={accessToken}";
-                var content = new StringContent(josnData, System.Text.Encoding.UTF8, "application/json");
+                var content = new StringContent(jsonData, System.Text.Encoding.UTF8, "application/json");
                 var client = _httpClientFactory.CreateClient();
                 var response = await client.PostAsync(url, content);
                 response.EnsureSuccessStatusCode();
@@ -428,13 +428,13 @@ namespace Bio.Shared.Services
         /// </summary>
         /// <param name="key">业务标识</param>
         /// <param name="id">业务ID</param>
-        /// <param name="isCaldeToProject">是否为XuanWu项目</param>
+        /// <param name="isXuanWuProject">是否为XuanWu项目</param>
         /// <returns>二维码ticket</returns>
-        public async Task<QrCodeResponse> CreateQrCodeAsync(string key, string id, bool isCaldeToProject)
+        public async Task<QrCodeResponse> CreateQrCodeAsync(string key, string id, bool isXuanWuProject)
         {
             try
             {
-                AccessTokenEnum accessTokenEnum = isCaldeToProject ? AccessTokenEnum.CaldeTo : AccessTokenEnum.Zenberio;
+                AccessTokenEnum accessTokenEnum = isXuanWuProject ? AccessTokenEnum.XuanWu : AccessTokenEnum.Bio;
                 // 1. 获取AccessToken
                 string accessToken = await GetAccessTokenAsync(accessTokenEnum);
 
@@ -581,7 +581,7 @@ namespace Bio.Shared.Services
         /// <param name="wxopenId">微信用户openId</param>
         /// <param name="sendMsg">发送的文本内容</param>
         /// <returns>微信API响应</returns>
-        public async Task<WechatBaseResult> SendCustomMessage(string wxopenId, string sendMsg, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Zenberio)
+        public async Task<WechatBaseResult> SendCustomMessage(string wxopenId, string sendMsg, AccessTokenEnum accessTokenEnum = AccessTokenEnum.Bio)
         {
             try
             {
@@ -629,7 +629,7 @@ namespace Bio.Shared.Services
         /// </summary>
         /// <param name="wxOpenId">用户openId</param>
         /// <returns>包含unionId的响应结果</returns>
-        public async Task<GetUnionIdResult> GetUnionIdByOpenId(string wxOpenId, AccessTokenEnum type = AccessTokenEnum.Zenberio)
+        public async Task<GetUnionIdResult> GetUnionIdByOpenId(string wxOpenId, AccessTokenEnum type = AccessTokenEnum.Bio)
         {
             try
             {

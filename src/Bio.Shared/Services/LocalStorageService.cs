@@ -24,8 +24,7 @@ public class LocalStorageService
     }
     private async Task<string> GetLocalStorageItemAsync(string key)
     {
-        var result = await _jsRuntime.InvokeAsync<string>("localStorage.getItem", key);
-        return result;
+        return await _jsRuntime.InvokeAsync<string>("localStorage.getItem", key);
     }
     private async Task RemoveLocalStorageItemAsync(string key)
     {
@@ -52,8 +51,7 @@ public class LocalStorageService
     /// <returns>值</returns>
     public async Task<string?> GetSessionItemAsync(string key)
     {
-        var result = await _jsRuntime.InvokeAsync<string>("sessionStorage.getItem", key);
-        return result;
+        return await _jsRuntime.InvokeAsync<string>("sessionStorage.getItem", key);
     }
     /// <summary>
     /// 移除 Session Storage 项
@@ -79,8 +77,7 @@ public class LocalStorageService
     /// <returns>用户 ID</returns>
     public async Task<string?> GetUserIdAsync()
     {
-        var result = await GetLocalStorageItemAsync(UserIdKey);
-        return result;
+        return await GetLocalStorageItemAsync(UserIdKey);
     }
     //--openid
     /// <summary>
@@ -98,8 +95,7 @@ public class LocalStorageService
     /// <returns>OpenId</returns>
     public async Task<string?> GetOpenIdAsync()
     {
-        var result = await GetLocalStorageItemAsync(OpenIdKey);
-        return result;
+        return await GetLocalStorageItemAsync(OpenIdKey);
     }
 
     /// <summary>

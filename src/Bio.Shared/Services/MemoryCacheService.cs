@@ -265,13 +265,11 @@ public class MemoryCacheService : ICacheService
             return await factory();
         }
         
-        var value = await _memoryCache.GetOrCreateAsync<T?>(cacheKey, async entry =>
+        return await _memoryCache.GetOrCreateAsync<T?>(cacheKey, async entry =>
         {
             entry.AbsoluteExpirationRelativeToNow = expiration ?? _defaultExpiry;
             return await factory();
         });
-
-        return value;
     }
 
     /// <summary>
@@ -314,8 +312,7 @@ public class MemoryCacheService : ICacheService
             {
                 try
                 {
-                    var deserializedValue = JsonSerializer.Deserialize<T>(jsonElement.GetRawText());
-                    return deserializedValue;
+                    return JsonSerializer.Deserialize<T>(jsonElement.GetRawText());
                 }
                 catch (Exception ex)
                 {

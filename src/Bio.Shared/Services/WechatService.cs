@@ -80,14 +80,12 @@ namespace Bio.Shared.Services
         {
             try
             {
-                var result = await _GetAccessTokenAsync(type, newClient);
-                return result;
+                return await _GetAccessTokenAsync(type, newClient);
             }
             catch (Exception ex)
             {
                 _logger.LogError(ex, $"获取Access Token时发生错误，启动2次调用");
-                var result = await _GetAccessTokenAsync(type, newClient);
-                return result;
+                return await _GetAccessTokenAsync(type, newClient);
             }
         }
 
@@ -103,11 +101,11 @@ namespace Bio.Shared.Services
 
             if (type == AccessTokenEnum.Bio)
             {
-                url = hostUrl + GetWeChatAppKeys(EnumsWeChatAppKeys.AppId) + "&secret=" + GetWeChatAppKeys(EnumsWeChatAppKeys.AppSecret);;
+                url = hostUrl + GetWeChatAppKeys(EnumsWeChatAppKeys.AppId) + "&secret=" + GetWeChatAppKeys(EnumsWeChatAppKeys.AppSecret);
             }
             else if (type == AccessTokenEnum.XuanWu)
             {
-                url = hostUrl + GetWeChatAppKeys(EnumsWeChatAppKeys.XWAppId) + "&secret=" + GetWeChatAppKeys(EnumsWeChatAppKeys.XWAppSecret);;
+                url = hostUrl + GetWeChatAppKeys(EnumsWeChatAppKeys.XWAppId) + "&secret=" + GetWeChatAppKeys(EnumsWeChatAppKeys.XWAppSecret);
             }
             else if (type == AccessTokenEnum.Mini)
             {
@@ -185,9 +183,7 @@ namespace Bio.Shared.Services
                 response.EnsureSuccessStatusCode();
                 
                 // 返回微信API的响应
-                var result = await response.Content.ReadAsStringAsync();
-                
-                return result;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception ex)
             {
@@ -215,9 +211,7 @@ namespace Bio.Shared.Services
                 response.EnsureSuccessStatusCode();
                 
                 // 返回微信API的响应
-                var result = await response.Content.ReadAsStringAsync();
-                
-                return result;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception ex)
             {
@@ -240,12 +234,11 @@ namespace Bio.Shared.Services
                 // 如果HTTP状态码不是成功状态码，则返回错误信息
                 if (!response.IsSuccessStatusCode)
                 {
-                    loginResponse = new LoginResponse
+                    return new LoginResponse
                     {
                         errcode = response.StatusCode.ToString(),
                         errmsg = $"HTTP错误: {response.StatusCode}"
                     };
-                    return loginResponse;
                 }
                 
                 // 如果响应内容中包含errcode且不为0，则表示API调用失败
@@ -647,12 +640,11 @@ namespace Bio.Shared.Services
                 // 如果HTTP状态码表示错误，则返回错误信息
                 if (!response.IsSuccessStatusCode)
                 {
-                    result = new GetUnionIdResult
+                    return new GetUnionIdResult
                     {
                         errcode = 500,
                         errmsg = $"HTTP错误: {response.StatusCode}"
                     };
-                    return result;
                 }
 
                 // 微信API返回的成功响应中，errcode为0或者不存在

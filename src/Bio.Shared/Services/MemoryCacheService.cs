@@ -17,7 +17,7 @@ public class MemoryCacheService : ICacheService
     private readonly LocalStorageService _localStorageService;
     private readonly AuthenticationStateProvider? _authStateProvider;
     private readonly ILogger<MemoryCacheService> _logger;
-    private const string CurrentSystemCacheKey = "CurrentSystem"; // Define the key
+    private const string CurrentSystemCacheKey = "CurrentSystem";
     private const string CurrentProjectIdSessionKey = "current_project_id"; // Key for session storage
     private readonly TimeSpan _defaultExpiry = TimeSpan.FromHours(8);
 
@@ -164,9 +164,9 @@ public class MemoryCacheService : ICacheService
     /// </summary>
     public async Task SetForUserAsync<T>(string key, T? value, TimeSpan? expiration = null)
     {
-        // --- Step 1: Extract projectId (reflection) and save to sessionStorage ---
+        // Extract projectId (reflection) and save to sessionStorage
         // Do this *before* potentially skipping memoryCache.Set
-        if (key == CurrentSystemCacheKey) // Use the constant
+        if (key == CurrentSystemCacheKey)
         {
             if (value != null)
             {
@@ -204,10 +204,7 @@ public class MemoryCacheService : ICacheService
                 await _localStorageService.RemoveSessionItemAsync(CurrentProjectIdSessionKey); // Clear if value is null
             }
         }
-        // --- End Step 1 (sessionStorage save) ---
-
-
-        // --- Step 2: Set in-memory cache ---
+        // Set in-memory cache
         var cacheKeyToSet = await GetCacheKeyForUserAsync(key); // Re-evaluate key after potential session save
         if (string.IsNullOrEmpty(cacheKeyToSet))
         {
@@ -232,7 +229,7 @@ public class MemoryCacheService : ICacheService
             await _localStorageService.RemoveSessionItemAsync(CurrentProjectIdSessionKey);
         }
 
-        var cacheKey = await GetCacheKeyForUserAsync(key); // Now generates the normal key
+        var cacheKey = await GetCacheKeyForUserAsync(key);
         if (string.IsNullOrEmpty(cacheKey)) 
         {
             return;
@@ -286,7 +283,7 @@ public class MemoryCacheService : ICacheService
 
     #endregion
 
-    #region 当前用户缓存方法（新增）
+    #region 当前用户缓存方法
     /// <summary>
     /// 使用基于OpenId的键从缓存中获取指定类型的对象,使用基于当前用户的缓存键，支持可空值类型
     /// </summary>
